@@ -37,7 +37,7 @@ internal static class VectorSync
                     geometry = new GeoJsonGeometry
                     {
                         type = "LineString",
-                        coordinates = [[p1.lon, p1.lat], [p2.lon, p2.lat]],
+                        coordinates = new double[][] { [p1.lon, p1.lat], [p2.lon, p2.lat] },
                     },
                     properties =
                     {
@@ -88,7 +88,7 @@ internal static class VectorSync
             geometry = new GeoJsonGeometry
             {
                 type = "Point",
-                coordinates = [lon, lat],
+                coordinates = new double[] { lon, lat },
             },
             properties =
             {
@@ -266,7 +266,7 @@ internal static class VectorSync
                 ? new GeoJsonGeometry
                 {
                     type = "Polygon",
-                    coordinates = [coords.ToArray()],
+                    coordinates = new double[][][] { coords.ToArray() },
                 }
                 : new GeoJsonGeometry
                 {
@@ -307,7 +307,7 @@ internal static class VectorSync
                 geometry = new GeoJsonGeometry
                 {
                     type = "Polygon",
-                    coordinates = [coords.ToArray()],
+                    coordinates = new double[][][] { coords.ToArray() },
                 },
                 properties =
                 {
