@@ -149,7 +149,8 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
         return id;
     }
 
-    public IEnumerator GetEnumerator() => _entities.GetEnumerator();
+    // Erased entities are left out, as AutoCAD does.
+    public IEnumerator GetEnumerator() => _entities.Where(id => !id.IsErased).GetEnumerator();
 }
 
 public class TransactionManager
