@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -15,6 +17,18 @@ public class Entry
     private static PaletteSet? _palette;
     private static Viewer? _viewer;
 
+    // How long the viewer's camera must stay put before AutoCAD follows it. The viewer polls its
+    // camera every 350 ms; following every poll made AutoCAD redraw without pause during a drag.
+    internal const double FollowSettleSeconds = 1.0;
+    private static (double lat, double lon) _camera;
+    private static DateTime _cameraMovedAt;
+    private static bool _cameraFollowed = true;
+
+    private static readonly Dictionary<Database, ObjectId> _footprints = [];
+    private static readonly Dictionary<Document, ViewTableRecord> _knownViews = [];
+    private static readonly HashSet<Document> _hooked = [];
+    private static bool _settingView;
+
     // Creates the palette once, then shows it.
     [CommandMethod("NDPVIEWER")]
     public static void ShowViewer()
@@ -27,6 +41,18 @@ public class Entry
             settings.NdpUrlSaved += viewer.ApplyNdpUrl;
             settings.ShowTimeSliderChanged += viewer.SetTimeSliderVisible;
             settings.ShowModeButtonsChanged += viewer.SetModeButtonsVisible;
+            viewer.FootprintReceived += (json, zoom, context) =>
+            {
+                if ((context as Document ?? AcApp.DocumentManager.MdiActiveDocument) is Document doc)
+                    ShowFootprint(doc, json, zoom);
+            };
+            viewer.VistaReceived += (lat, lon, elevation) =>
+            {
+                if (AcApp.DocumentManager.MdiActiveDocument is Document doc)
+                    FollowCamera(doc, lat, lon, DateTime.UtcNow);
+            };
+            Hook(AcApp.DocumentManager.MdiActiveDocument);
+            AcApp.DocumentManager.DocumentActivated += (sender, e) => Hook(e.Document);
 
             _palette = new PaletteSet("NDP Viewer", new Guid("2482e9e5-cd6a-4445-8ef4-7408300c8572"));
             _palette.AddVisual("Viewer", viewer);
@@ -82,6 +108,126 @@ public class Entry
         {
             ed.WriteMessage("\nNDPDIAG failed: {0}", ex.Message);
         }
+    }
+
+    [CommandMethod("NDPZOOMSYNC")]
+    public static void ToggleZoomSync()
+    {
+        bool enabled = !SettingsStore.LoadZoomSyncEnabled();
+        SettingsStore.SaveZoomSyncEnabled(enabled);
+        AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nNDP zoom sync is {(enabled ? "on" : "off")}.");
+    }
+
+    private static void Hook(Document? doc)
+    {
+        if (doc == null || !_hooked.Add(doc)) return;
+        _knownViews[doc] = doc.Editor.GetCurrentView();
+        doc.ViewChanged += OnViewChanged;
+    }
+
+    // Redraws the footprint of the viewer's image (WGS84 corners in response.groundCoordinates) as
+    // one closed polyline in model space, and frames the view on it when zoom is asked for.
+    internal static void ShowFootprint(Document doc, string json, bool zoom)
+    {
+        var corners = new List<Point2d>();
+        using (var message = JsonDocument.Parse(json))
+        {
+            foreach (var corner in message.RootElement.GetProperty("response").GetProperty("groundCoordinates").EnumerateArray())
+            {
+                var (x, y) = CoordinateConverter.ToRdNew(corner[1].GetDouble(), corner[0].GetDouble());
+                corners.Add(new Point2d(x, y));
+            }
+        }
+
+        var db = doc.Database;
+        using var docLock = doc.LockDocument();
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            if (_footprints.TryGetValue(db, out var previous) && !previous.IsErased)
+                tr.GetObject(previous, OpenMode.ForWrite).Erase();
+
+            var footprint = new Polyline();
+            for (int i = 0; i < corners.Count; i++)
+                footprint.AddVertexAt(i, corners[i], 0, 0, 0);
+            footprint.Closed = true;
+            var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            _footprints[db] = modelSpace.AppendEntity(footprint);
+            tr.AddNewlyCreatedDBObject(footprint, true);
+            tr.Commit();
+        }
+
+        if (!zoom) return;
+        double minX = corners.Min(c => c.X), maxX = corners.Max(c => c.X);
+        double minY = corners.Min(c => c.Y), maxY = corners.Max(c => c.Y);
+        var view = doc.Editor.GetCurrentView();
+        double aspect = view.Width / view.Height;
+        view.CenterPoint = new Point2d((minX + maxX) / 2, (minY + maxY) / 2);
+        view.Height = Math.Max(maxY - minY, (maxX - minX) / aspect);
+        view.Width = view.Height * aspect;
+        SetView(doc, view);
+    }
+
+    // Pans the view to the viewer's camera once it has not moved for FollowSettleSeconds.
+    internal static void FollowCamera(Document doc, double lat, double lon, DateTime now)
+    {
+        if ((lat, lon) != _camera)
+        {
+            _camera = (lat, lon);
+            _cameraMovedAt = now;
+            _cameraFollowed = false;
+            return;
+        }
+        if (_cameraFollowed || (now - _cameraMovedAt).TotalSeconds < FollowSettleSeconds) return;
+
+        _cameraFollowed = true;
+        var (x, y) = CoordinateConverter.ToRdNew(lat, lon);
+        var view = doc.Editor.GetCurrentView();
+        view.CenterPoint = new Point2d(x, y);
+        using var docLock = doc.LockDocument();
+        SetView(doc, view);
+    }
+
+    // A view change that Entry makes itself is remembered, not sent back to the viewer.
+    private static void SetView(Document doc, ViewTableRecord view)
+    {
+        _settingView = true;
+        try
+        {
+            doc.Editor.SetCurrentView(view);
+        }
+        finally
+        {
+            _settingView = false;
+        }
+        _knownViews[doc] = doc.Editor.GetCurrentView();
+    }
+
+    // The user zoomed or panned the AutoCAD view: the viewer zooms or recentres with it.
+    private static void OnViewChanged(object? sender, EventArgs e)
+    {
+        if (_settingView || sender is not Document doc) return;
+        var view = doc.Editor.GetCurrentView();
+        bool known = _knownViews.TryGetValue(doc, out var last);
+        _knownViews[doc] = view;
+        if (!known || _viewer == null || !SettingsStore.LoadZoomSyncEnabled()) return;
+
+        if (Math.Abs(view.Height - last!.Height) > 1e-9 * last.Height)
+        {
+            var (zoomIn, steps) = ZoomSteps(last.Height, view.Height);
+            _viewer.ZoomFromCivil(zoomIn, steps);
+        }
+        else if (view.CenterPoint.X != last.CenterPoint.X || view.CenterPoint.Y != last.CenterPoint.Y)
+        {
+            var (lat, lon) = CoordinateConverter.ToWgs84(view.CenterPoint.X, view.CenterPoint.Y);
+            _viewer.RecenterFromCivil(lat, lon);
+        }
+    }
+
+    // One zoom step per halving (in) or doubling (out) of the view's height, at least one.
+    internal static (bool zoomIn, int steps) ZoomSteps(double oldHeight, double newHeight)
+    {
+        double halvings = Math.Log2(oldHeight / newHeight);
+        return (halvings > 0, Math.Max(1, (int)Math.Round(Math.Abs(halvings))));
     }
 
     private static (double lat, double lon) ToWgs84(Document doc, Point3d point)
