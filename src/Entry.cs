@@ -29,6 +29,10 @@ public class Entry
     private static readonly HashSet<Document> _hooked = [];
     private static bool _settingView;
 
+    // The drawing's vector layer in the viewer, and whether a command changed the drawing since it was sent.
+    private static string? _overlayLayerPath;
+    private static bool _drawingChanged;
+
     // Creates the palette once, then shows it.
     [CommandMethod("NDPVIEWER")]
     public static void ShowViewer()
@@ -50,6 +54,11 @@ public class Entry
             {
                 if (AcApp.DocumentManager.MdiActiveDocument is Document doc)
                     FollowCamera(doc, lat, lon, DateTime.UtcNow);
+            };
+            viewer.Ready += () =>
+            {
+                _overlayLayerPath = null; // a reload drops the viewer's layers
+                if (SettingsStore.LoadOverlaysEnabled()) SendOverlay();
             };
             Hook(AcApp.DocumentManager.MdiActiveDocument);
             AcApp.DocumentManager.DocumentActivated += (sender, e) => Hook(e.Document);
@@ -103,6 +112,8 @@ public class Entry
             ed.WriteMessage("\n{0}", await _viewer.DiagnoseCoverageAsync(points.ToArray()));
             ed.WriteMessage("\n{0}", await _viewer.DumpButtonsAsync());
             ed.WriteMessage("\nLayers: {0}", await _viewer.GetLayersAsync());
+            if (_overlayLayerPath != null)
+                ed.WriteMessage("\nOverlay features: {0}", await _viewer.GetFeaturesAsync(_overlayLayerPath));
         }
         catch (System.Exception ex)
         {
@@ -123,6 +134,63 @@ public class Entry
         if (doc == null || !_hooked.Add(doc)) return;
         _knownViews[doc] = doc.Editor.GetCurrentView();
         doc.ViewChanged += OnViewChanged;
+        doc.Database.ObjectAppended += (sender, e) => _drawingChanged = true;
+        doc.Database.ObjectModified += (sender, e) => _drawingChanged = true;
+        doc.Database.ObjectErased += (sender, e) => _drawingChanged = true;
+        doc.CommandEnded += (sender, e) =>
+        {
+            if (_drawingChanged && _overlayLayerPath != null && SettingsStore.LoadOverlaysEnabled()) SendOverlay();
+            _drawingChanged = false;
+        };
+    }
+
+    [CommandMethod("NDPOVERLAYS")]
+    public static void ToggleOverlays()
+    {
+        bool enabled = !SettingsStore.LoadOverlaysEnabled();
+        SettingsStore.SaveOverlaysEnabled(enabled);
+        AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nNDP drawing overlay is {(enabled ? "on" : "off")}.");
+        if (enabled || _overlayLayerPath != null) SendOverlay();
+    }
+
+    // Sends the active drawing to the viewer as one vector layer named after it, or empties that layer
+    // while overlays are off.
+    private static async void SendOverlay()
+    {
+        if (_viewer == null || AcApp.DocumentManager.MdiActiveDocument is not Document doc) return;
+        try
+        {
+            var features = SettingsStore.LoadOverlaysEnabled() ? CollectFeatures(doc.Database) : [];
+            if (_overlayLayerPath == null)
+            {
+                string layerName = System.IO.Path.GetFileNameWithoutExtension(doc.Name);
+                _overlayLayerPath = await _viewer.AddVectorLayerAsync(layerName, features);
+            }
+            else
+                await _viewer.SetVectorLayerFeaturesAsync(_overlayLayerPath, features);
+        }
+        catch (System.Exception ex)
+        {
+            DiagLog.Write("SendOverlay: " + ex);
+        }
+    }
+
+    // The features of every model-space entity that VectorSync converts, the footprint left out.
+    internal static List<GeoJsonFeature> CollectFeatures(Database db)
+    {
+        var features = new List<GeoJsonFeature>();
+        _footprints.TryGetValue(db, out var footprint);
+        using var geo = GeoLocationConverter.Context.Open(db);
+        using var tr = db.TransactionManager.StartOpenCloseTransaction();
+        var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+        foreach (ObjectId id in modelSpace)
+        {
+            if (id != footprint && tr.GetObject(id, OpenMode.ForRead) is Entity entity &&
+                VectorSync.ToFeature(db, geo, entity) is GeoJsonFeature feature)
+                features.Add(feature);
+        }
+        tr.Commit();
+        return features;
     }
 
     // Redraws the footprint of the viewer's image (WGS84 corners in response.groundCoordinates) as
@@ -206,12 +274,12 @@ public class Entry
     private static void OnViewChanged(object? sender, EventArgs e)
     {
         if (_settingView || sender is not Document doc) return;
+        var last = _knownViews[doc];
         var view = doc.Editor.GetCurrentView();
-        bool known = _knownViews.TryGetValue(doc, out var last);
         _knownViews[doc] = view;
-        if (!known || _viewer == null || !SettingsStore.LoadZoomSyncEnabled()) return;
+        if (_viewer == null || !SettingsStore.LoadZoomSyncEnabled()) return;
 
-        if (Math.Abs(view.Height - last!.Height) > 1e-9 * last.Height)
+        if (Math.Abs(view.Height - last.Height) > 1e-9 * last.Height)
         {
             var (zoomIn, steps) = ZoomSteps(last.Height, view.Height);
             _viewer.ZoomFromCivil(zoomIn, steps);

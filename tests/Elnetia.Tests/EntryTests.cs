@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
 namespace elnetia.Tests;
@@ -89,5 +90,20 @@ public class EntryTests
     {
         Assert.Equal((true, 2), Entry.ZoomSteps(400, 100));
         Assert.Equal((false, 1), Entry.ZoomSteps(100, 200));
+    }
+
+    [Fact]
+    public void OverlayHasOneFeaturePerConvertedEntityWithoutTheFootprint()
+    {
+        var point = new DBPoint(new Point3d(155000, 463000, 0));
+        var line = new Line(new Point3d(155000, 463000, 0), new Point3d(155100, 463100, 0));
+        var circle = new Circle(new Point3d(155000, 463000, 0), Vector3d.ZAxis, 50);
+        var vertex = new PolylineVertex3d(new Point3d(155000, 463000, 0));
+        var doc = new Document(TestSetup.Drawing(point, line, circle, vertex), "Overlay.dwg");
+        Entry.ShowFootprint(doc, Footprint(5.38, 52.15), false);
+
+        var handles = Entry.CollectFeatures(doc.Database).Select(f => f.properties["handle"]).ToArray();
+
+        Assert.Equal(new Entity[] { point, line, circle }.Select(e => e.Handle.ToString()), handles);
     }
 }
