@@ -31,7 +31,6 @@ public readonly struct ObjectId : IEquatable<ObjectId>
     public static ObjectId Null => default;
     public bool IsNull => Database is null;
     public bool IsErased => Database?.Get(this).IsErased ?? false;
-    public Handle Handle => Database?.Get(this).Handle ?? default;
     public RXClass ObjectClass => RXClass.GetClass(Database!.Get(this).GetType());
 
     public bool Equals(ObjectId other) => Database == other.Database && Index == other.Index;

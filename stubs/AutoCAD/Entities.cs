@@ -70,7 +70,6 @@ public sealed class Polyline3d : Curve, IEnumerable
 public sealed class Circle(Point3d center, Vector3d normal, double radius) : Curve
 {
     public Point3d Center { get; set; } = center;
-    public Vector3d Normal { get; } = normal;
     public double Radius { get; set; } = radius;
     public override double EndParam => 2 * Math.PI;
 

@@ -22,15 +22,10 @@ public sealed class RXClass
         ["PolylineVertex3d"] = "VERTEX", ["DBText"] = "TEXT", ["BlockReference"] = "INSERT",
     };
 
-    private RXClass(string name, string dxfName)
-    {
-        Name = name;
-        DxfName = dxfName;
-    }
+    private RXClass(string dxfName) => DxfName = dxfName;
 
-    public string Name { get; }
     public string DxfName { get; }
 
     public static RXClass GetClass(Type type) =>
-        new("AcDb" + type.Name, DxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant());
+        new(DxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant());
 }
