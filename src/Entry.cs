@@ -129,6 +129,15 @@ public class Entry
         AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nNDP zoom sync is {(enabled ? "on" : "off")}.");
     }
 
+    [CommandMethod("NDPOVERLAYS")]
+    public static void ToggleOverlays()
+    {
+        bool enabled = !SettingsStore.LoadOverlaysEnabled();
+        SettingsStore.SaveOverlaysEnabled(enabled);
+        AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nNDP drawing overlay is {(enabled ? "on" : "off")}.");
+        if (enabled || _overlayLayerPath != null) SendOverlay();
+    }
+
     private static void Hook(Document? doc)
     {
         if (doc == null || !_hooked.Add(doc)) return;
@@ -142,15 +151,6 @@ public class Entry
             if (_drawingChanged && _overlayLayerPath != null && SettingsStore.LoadOverlaysEnabled()) SendOverlay();
             _drawingChanged = false;
         };
-    }
-
-    [CommandMethod("NDPOVERLAYS")]
-    public static void ToggleOverlays()
-    {
-        bool enabled = !SettingsStore.LoadOverlaysEnabled();
-        SettingsStore.SaveOverlaysEnabled(enabled);
-        AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nNDP drawing overlay is {(enabled ? "on" : "off")}.");
-        if (enabled || _overlayLayerPath != null) SendOverlay();
     }
 
     // Sends the active drawing to the viewer as one vector layer named after it, or empties that layer

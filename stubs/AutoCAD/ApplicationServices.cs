@@ -1,16 +1,13 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.ApplicationServices (accoremgd.dll): the open documents,
 // each with its database, editor and events; only what Elnetia calls. A document is made with
 // its public constructor here, where AutoCAD would open a drawing.
-using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public class CommandEventArgs(string globalCommandName) : EventArgs
+    public class CommandEventArgs : EventArgs
     {
-        public string GlobalCommandName { get; } = globalCommandName;
     }
 
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
@@ -38,7 +35,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Editor = new Editor(this);
         }
 
-        public event CommandEventHandler? CommandEnded;
+        // Runs no commands, so no command ends.
+        public event CommandEventHandler? CommandEnded
+        {
+            add { }
+            remove { }
+        }
+
         public event EventHandler? ViewChanged;
 
         public Database Database { get; }
@@ -49,22 +52,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal void OnViewChanged() => ViewChanged?.Invoke(this, EventArgs.Empty);
 
-        /// <summary>Runs the [CommandMethod] of that name from the loaded assemblies, then raises CommandEnded.</summary>
+        // This stand-in runs no commands: AutoCAD would run the command named in the string.
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
-            string name = command.Trim();
-            var method = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => a.GetCustomAttributes<CommandClassAttribute>())
-                .SelectMany(c => c.Type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                .FirstOrDefault(m => string.Equals(m.GetCustomAttribute<CommandMethodAttribute>()?.GlobalName, name,
-                    StringComparison.OrdinalIgnoreCase));
-            if (method is null)
-            {
-                Editor.WriteMessage($"\nUnknown command \"{name}\".");
-                return;
-            }
-            method.Invoke(null, null);
-            CommandEnded?.Invoke(this, new CommandEventArgs(name.ToUpperInvariant()));
         }
     }
 

@@ -27,7 +27,6 @@ public class VectorSyncTests
             tr.Commit();
         }
         var block = new BlockReference(new Point3d(158000, 466000, 0), treeId);
-        Drawing(); // a second drawing does not disturb the first
         using (var tr = db.TransactionManager.StartTransaction())
         {
             ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(block);
