@@ -96,7 +96,7 @@ public class Entry
             return;
         }
 
-        var points = new List<(string, double, double)>();
+        var points = new List<(string label, double lat, double lon)>();
         while (points.Count < 5)
         {
             string label = "P" + (points.Count + 1);

@@ -459,13 +459,13 @@ namespace elnetia
             }
         }
 
-        public async Task<string> DiagnoseCoverageAsync((string, double, double)[] points)
+        public async Task<string> DiagnoseCoverageAsync((string label, double lat, double lon)[] points)
         {
             if (MapView?.CoreWebView2 == null || !_isReady)
                 return "(viewer not ready — open the viewer and click a point to load an image first)";
 
             string pointsJs = string.Join(",", points.Select(p =>
-                $"{{label:{JsonSerializer.Serialize(p.Item1)},lat:{p.Item2.ToString(CultureInfo.InvariantCulture)},lon:{p.Item3.ToString(CultureInfo.InvariantCulture)}}}"));
+                $"{{label:{JsonSerializer.Serialize(p.label)},lat:{p.lat.ToString(CultureInfo.InvariantCulture)},lon:{p.lon.ToString(CultureInfo.InvariantCulture)}}}"));
 
             await MapView.CoreWebView2.ExecuteScriptAsync(@"
                 window.__ndpDiagResult = 'running';
