@@ -66,8 +66,7 @@ internal static class VectorSync
     {
         try
         {
-            var oid = entity.ObjectId;
-            return oid.ObjectClass.DxfName;
+            return entity.ObjectId.ObjectClass.DxfName;
         }
         catch
         {
